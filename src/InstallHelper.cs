@@ -461,7 +461,7 @@ namespace WindowsService {
       if (bResultUrl && bResultPath && bResultAutoUpdate && bAutoUpdate) {
         Plugin plugin = new Plugin(bRevit, iRevitArchicadVersion, sValueUrl, sValuePath);
         if (plugin.IsInstalled()) {
-          LogPlugin(sAppName, iRevitArchicadVersion, bRevit, bResultUrl, sValueUrl, bResultPath, bResultAutoUpdate,
+          LogPlugin(sAppName, iRevitArchicadVersion, bRevit, bResultUrl, sValueUrl, bResultPath, sValuePath, bResultAutoUpdate,
             sValueAutoUpdate, bAutoUpdate);
 
           return plugin;
@@ -472,12 +472,11 @@ namespace WindowsService {
     }
 
     static void LogPlugin(string sAppName, int iRevitArchicadVersion, bool bRevit, bool bResultUrl, string sValueUrl,
-      bool bResultPath, bool bResultAutoUpdate, string sValueAutoUpdate, bool bAutoUpdate)
+      bool bResultPath, string sValuePath, bool bResultAutoUpdate, string sValueAutoUpdate, bool bAutoUpdate)
     {
       string sLog = "CreatePlugin: appName=" + sAppName + " iRevitArchicadVersion=" + iRevitArchicadVersion + " bRevit=" + bRevit;
       sLog += " bResultUrl = " + bResultUrl + " Url:" + sValueUrl;
-      // This logs bResultPath a second time, not sValuePath.
-      sLog += " bResultPath = " + bResultPath + " Path:" + bResultPath;
+      sLog += " bResultPath = " + bResultPath + " Path:" + sValuePath;
       sLog += " bResultAutoUpdate = " + bResultAutoUpdate + " sValueAutoUpdate = " + sValueAutoUpdate;
       sLog += " bAutoUpdate = " + bAutoUpdate;
 

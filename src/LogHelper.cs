@@ -33,9 +33,7 @@ namespace WindowsService {
     private static void Log(string sText, string sFileName)
     {
       try {
-        // "hh" is the 12-hour clock with no AM/PM marker, so the timestamps 02:00 and 14:00 look
-        // the same.
-        LogToFile(DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss.ffff") + " " + sText, sFileName);
+        LogToFile(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.ffff") + " " + sText, sFileName);
       }
       catch (Exception exc) {
         exc.ToString();

@@ -1,0 +1,4 @@
+using System.Reflection;
+
+[assembly: AssemblyVersion(WindowsService.VersionHelper.sServiceVersionForAssembly)]
+[assembly: AssemblyFileVersion(WindowsService.VersionHelper.sServiceVersionForAssembly)]
