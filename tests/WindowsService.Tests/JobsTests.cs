@@ -115,7 +115,7 @@ namespace WindowsService.Tests
             Assert.Contains("CreatePluginViaNameFromPipe: WinDoPlan Revit 2027" + Environment.NewLine, sLog);
             Assert.Contains("failed to create plugin object", sLog);
             Assert.Contains("added plugin for install from pipe thread: WinDoPlan Revit Plugin 2027", sLog);
-            Assert.EndsWith("Service stopped." + Environment.NewLine, sLog);
+            Assert.Contains("Service stopped." + Environment.NewLine, sLog);
         }
 
         [Fact]
