@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net.Http;
 
 namespace WindowsService {
@@ -39,18 +38,8 @@ namespace WindowsService {
         return null;
       }
 
-      Dictionary<string, string> values = new Dictionary<string, string>();
-      using (StringReader reader = new StringReader(sText)) {
-        string sLine;
-        while ((sLine = reader.ReadLine()) != null) {
-          int iIndex = sLine.IndexOf('=');
-          if (iIndex > 0) {
-            values[sLine.Substring(0, iIndex).Trim()] = sLine.Substring(iIndex + 1).Trim();
-          }
-        }
-      }
-
-      if (!values.TryGetValue("PluginVersion", out string sPluginVersion) || sPluginVersion.Length == 0) {
+      Dictionary<string, string> values = PluginAutoupdateStatusStorage.ParseKeyValueLines(sText.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None));
+      if (!values.TryGetValue("PluginVersion", out string sPluginVersion)) {
         LogHelper.Log("ConnectionHelper.CalcServerResponse: no PluginVersion from " + sUrl);
         return null;
       }

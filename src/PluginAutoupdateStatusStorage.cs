@@ -67,23 +67,7 @@ namespace WindowsService
                     return pluginAutoupdateStatus;
                 }
 
-                Dictionary<string, string> values = new Dictionary<string, string>();
-
-                foreach (string sLine in File.ReadAllLines(sFileName, Encoding.UTF8))
-                {
-                    int iIndex = sLine.IndexOf('=');
-                    // Skips lines without '=', with an empty key or with an empty value. A later
-                    // duplicate key overwrites an earlier one.
-                    if (iIndex <= 0 || iIndex == sLine.Length - 1)
-                    {
-                        continue;
-                    }
-
-                    string sKey = sLine.Substring(0, iIndex);
-                    string sValue = sLine.Substring(iIndex + 1);
-
-                    values[sKey] = sValue;
-                }
+                Dictionary<string, string> values = ParseKeyValueLines(File.ReadAllLines(sFileName, Encoding.UTF8));
 
                 string sFromDict;
 
@@ -132,6 +116,32 @@ namespace WindowsService
             catch (Exception ex) { sException = ex.ToString(); }
 
             return pluginAutoupdateStatus;
+        }
+
+        /// <summary>
+        /// Key=Value lines, as in the status file and in the plugin server's answer.
+        /// </summary>
+        public static Dictionary<string, string> ParseKeyValueLines(IEnumerable<string> lines)
+        {
+            Dictionary<string, string> values = new Dictionary<string, string>();
+
+            foreach (string sLine in lines)
+            {
+                int iIndex = sLine.IndexOf('=');
+                // Skips lines without '=', with an empty key or with an empty value. A later
+                // duplicate key overwrites an earlier one.
+                if (iIndex <= 0 || iIndex == sLine.Length - 1)
+                {
+                    continue;
+                }
+
+                string sKey = sLine.Substring(0, iIndex);
+                string sValue = sLine.Substring(iIndex + 1);
+
+                values[sKey] = sValue;
+            }
+
+            return values;
         }
 
         /// <summary>
