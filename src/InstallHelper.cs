@@ -304,6 +304,7 @@ namespace WindowsService {
       }
 
       string dbgMessage = string.Empty;
+      Process process = null;
 
       try {
         // "/VERYSILENT" => asks for Admin rights and does not show the selection page
@@ -327,7 +328,7 @@ namespace WindowsService {
           UseShellExecute = false,
           CreateNoWindow = true
         };
-        Process process = new Process {
+        process = new Process {
           StartInfo = startInfo
         };
 
@@ -335,11 +336,12 @@ namespace WindowsService {
         LogHelper.Log("process started: " + bStarted);
 
         int iWaitMilliSeconds = 1000 * 60;
-        // On timeout the installer process is left running; the false result makes the retry loop
-        // start the installer again.
+        // On timeout the installer process is killed, so that the retry loop's next attempt does
+        // not run beside it.
         bool bSucceeded = process.WaitForExit(iWaitMilliSeconds);
         if (!bSucceeded) {
           LogHelper.Log("install was not finished after: " + iWaitMilliSeconds + " ms");
+          process.Kill();
           return false;
         }
 
@@ -372,6 +374,9 @@ namespace WindowsService {
       catch (Exception exc) {
         dbgMessage = exc.ToString();
         LogHelper.Log("InstallHelper.InstallInstaller: " + sFileInstaller + " " + sFilePluginDll + " " + dbgMessage);
+      }
+      finally {
+        process?.Dispose();
       }
 
       LogHelper.Log("install failed: " + dbgMessage);

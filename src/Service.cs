@@ -87,6 +87,12 @@ namespace WindowsService
 
                 ReadSettings();
 
+                // OnStop completes the queue, so a start after a stop needs a new one.
+                if (m_workQueue.IsAddingCompleted)
+                {
+                    m_workQueue = new BlockingCollection<string>();
+                }
+
                 // 1. DER WORKER TASK (Background Engine)
                 m_cancellationTokenSource = new CancellationTokenSource();
                 m_workerTask = System.Threading.Tasks.Task.Run(() => ProcessQueue(m_cancellationTokenSource.Token), m_cancellationTokenSource.Token);
@@ -146,8 +152,8 @@ namespace WindowsService
 
                 // 1. Signale senden, um alle Schleifen (Worker & Pipe) zu beenden
                 m_cancellationTokenSource?.Cancel();
-                // After this, Add on the queue throws InvalidOperationException, and the consumer
-                // ends once the remaining items are handled.
+                // After this, Add on the queue throws InvalidOperationException until the next
+                // OnStart, and the consumer ends once the remaining items are handled.
                 m_workQueue.CompleteAdding();
 
                 // 2. Timer stoppen und freigeben

@@ -2,6 +2,8 @@
 // file (payload) and its registry key name as resources. Run with /VERYSILENT and optionally
 // /LOG="file", it reads the install folder from HKLM\SOFTWARE\Belmedor\<key> value Path, writes
 // the payload there, writes a line to the log file, and exits 0; a missing key or folder exits 1.
+// Built with HANG (make-release.sh --hang), its first run writes its process id to the file "hung"
+// in the install folder and then hangs for two minutes, as a setup waiting for an answer would.
 using System;
 using System.IO;
 using System.Reflection;
@@ -46,6 +48,14 @@ static class Installer
         }
         else
         {
+#if HANG
+            string sHung = Path.Combine(sPath, "hung");
+            if (!File.Exists(sHung))
+            {
+                File.WriteAllText(sHung, System.Diagnostics.Process.GetCurrentProcess().Id.ToString());
+                System.Threading.Thread.Sleep(120000);
+            }
+#endif
             string sTarget = Path.Combine(sPath, sPayloadName);
             using (Stream payload = assembly.GetManifestResourceStream(sPayloadName))
             using (FileStream file = File.Create(sTarget))

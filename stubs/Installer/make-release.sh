@@ -2,11 +2,14 @@
 # Builds one release for the stand-in plugin server: the payload at the given version, the
 # stand-in installer (Installer.cs) carrying it and the key name, signed with osslsigncode and a
 # throw-away self-signed certificate (or left unsigned with --unsigned), zipped into
-# <releases>/<revit|archicad>/<CAD version>/<plugin version>.zip.
-# Usage: make-release.sh [--unsigned] <releases> <revit|archicad> <CAD version> <plugin version> <payload file name> <key name>
+# <releases>/<revit|archicad>/<CAD version>/<plugin version>.zip. With --hang, the installer's
+# first run hangs (see Installer.cs).
+# Usage: make-release.sh [--unsigned] [--hang] <releases> <revit|archicad> <CAD version> <plugin version> <payload file name> <key name>
 set -euo pipefail
 sign=1
 if [ "$1" = "--unsigned" ]; then sign=0; shift; fi
+hang=
+if [ "$1" = "--hang" ]; then hang=-d:HANG; shift; fi
 releases=$1 cad=$2 cadversion=$3 version=$4 payload=$5 key=$6
 here=$(cd "$(dirname "$0")" && pwd)
 work=$(mktemp -d)
@@ -14,7 +17,7 @@ trap 'rm -rf "$work"' EXIT
 
 bash "$here/make-payload.sh" "$work/$payload" "$version"
 printf '%s' "$key" > "$work/KeyName"
-mcs -nologo -target:exe -out:"$work/unsigned.exe" -resource:"$work/$payload","$payload" \
+mcs -nologo -target:exe $hang -out:"$work/unsigned.exe" -resource:"$work/$payload","$payload" \
   -resource:"$work/KeyName",KeyName "$here/Installer.cs"
 
 mkdir -p "$work/zip"

@@ -96,14 +96,18 @@ namespace WindowsService.Tests
             service.StartupForDebugging(null);
             Service.AddUpdateRequest("WinDoPlan Revit 2027");
             Service.AddUpdateRequest(RegistryKeyHelper.CalcRegistryKeyName(true, 2027));
-            DateTime timeout = DateTime.Now.AddSeconds(60);
-            while (InstalledVersion(true, 2027, sRevit) != "1.3" && DateTime.Now < timeout)
-            {
-                Thread.Sleep(200);
-            }
+            WaitForVersion(true, 2027, sRevit, "1.3");
+            service.ShutdownForDebugging();
+            Assert.Equal("1.3", InstalledVersion(true, 2027, sRevit));
+
+            // Started again after the stop, it takes requests again.
+            MakeRelease(true, true, 2027, "1.4");
+            service.StartupForDebugging(null);
+            Service.AddUpdateRequest(RegistryKeyHelper.CalcRegistryKeyName(true, 2027));
+            WaitForVersion(true, 2027, sRevit, "1.4");
             service.ShutdownForDebugging();
 
-            Assert.Equal("1.3", InstalledVersion(true, 2027, sRevit));
+            Assert.Equal("1.4", InstalledVersion(true, 2027, sRevit));
             string sLog;
             using (FileStream stream = File.OpenRead(sLogFile))
             using (StreamReader reader = new StreamReader(stream))
@@ -132,6 +136,21 @@ namespace WindowsService.Tests
             Assert.Equal(1, status.GetFailedAttempts());
             Assert.Equal(EInstallResult.ErrorInstallFailed, status.GetLastError());
             Assert.False(new Plugin(true, 2028, m_sServerUrl, sRevit).CanBeUpdatedNow());
+        }
+
+        [Fact]
+        public void InstallerThatHangsIsStoppedBeforeTheNextTry()
+        {
+            string sRevit = InstallPlugin(true, 2030, "1.2", m_sServerUrl);
+            MakeRelease(true, true, 2030, "1.3", true);
+
+            InstallHelper.CheckForUpdates();
+            InstallQueue.ProcessQueue(CancellationToken.None);
+
+            // The first try hung and timed out after 60 s; the second installed.
+            Assert.Equal("1.3", InstalledVersion(true, 2030, sRevit));
+            int iHungProcessId = int.Parse(File.ReadAllText(Path.Combine(sRevit, "hung")));
+            Assert.Throws<ArgumentException>(() => Process.GetProcessById(iHungProcessId));
         }
 
         [Fact]
@@ -176,9 +195,9 @@ namespace WindowsService.Tests
             return sFolder;
         }
 
-        private void MakeRelease(bool bSigned, bool bRevit, int iVersion, string sVersion)
+        private void MakeRelease(bool bSigned, bool bRevit, int iVersion, string sVersion, bool bHang = false)
         {
-            RunBash(Path.Combine(m_sStubs, "Installer", "make-release.sh"), bSigned ? null : "--unsigned", m_sReleases,
+            RunBash(Path.Combine(m_sStubs, "Installer", "make-release.sh"), bSigned ? null : "--unsigned", bHang ? "--hang" : null, m_sReleases,
                 bRevit ? "revit" : "archicad", iVersion.ToString(), sVersion, Path.GetFileName(PluginFile(bRevit, iVersion, m_sTempFolder)),
                 RegistryKeyHelper.CalcRegistryKeyName(bRevit, iVersion));
         }
@@ -191,6 +210,15 @@ namespace WindowsService.Tests
         private static string InstalledVersion(bool bRevit, int iVersion, string sFolder)
         {
             return InstallHelper.CalcVersionFromDLL(PluginFile(bRevit, iVersion, sFolder))?.ToString();
+        }
+
+        private static void WaitForVersion(bool bRevit, int iVersion, string sFolder, string sVersion)
+        {
+            DateTime timeout = DateTime.Now.AddSeconds(60);
+            while (InstalledVersion(bRevit, iVersion, sFolder) != sVersion && DateTime.Now < timeout)
+            {
+                Thread.Sleep(200);
+            }
         }
 
         private static void RunBash(params string[] arrayArgs)
