@@ -46,7 +46,11 @@ namespace WindowsService
                     File.Move(sTempFile, sFileName);
                 }
             }
-            catch (Exception ex) { sException = ex.ToString(); }
+            catch (Exception ex)
+            {
+                sException = ex.ToString();
+                LogHelper.LogError("PluginAutoupdateStatusStorage.WriteStatus: " + sFileName + " " + sException);
+            }
         }
 
         /// <summary>

@@ -40,12 +40,16 @@ namespace WindowsService
         /// </summary>
         public bool AddIfNotIncluded(Plugin plugin)
         {
-            if (!CheckPluginIsIncluded(plugin))
+            // The check and the enqueue are one step, so two threads can't both add a name.
+            lock (m_plugins)
             {
-                m_plugins.Enqueue(plugin);
-                return true;
+                if (!CheckPluginIsIncluded(plugin))
+                {
+                    m_plugins.Enqueue(plugin);
+                    return true;
+                }
+                return false;
             }
-            return false;
         }
 
         public int Count()

@@ -64,7 +64,7 @@ namespace WindowsService
             };
 
             // Both structs are copied to unmanaged memory so the native call gets stable pointers.
-            // The finally block frees both on every path.
+            // The finally block frees both, and the native copy of the path, on every path.
             IntPtr pfile = Marshal.AllocHGlobal(Marshal.SizeOf(fileInfo));
             Marshal.StructureToPtr(fileInfo, pfile, false);
 
@@ -92,6 +92,7 @@ namespace WindowsService
             }
             finally
             {
+                Marshal.DestroyStructure(pfile, typeof(WINTRUST_FILE_INFO));
                 Marshal.FreeHGlobal(pfile);
                 Marshal.FreeHGlobal(pTrustData);
             }
