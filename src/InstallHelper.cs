@@ -156,8 +156,6 @@ namespace WindowsService {
       string sDownloadFile = plugin.GetDownloadFilePathAndName();
       string sDownloadFolder = plugin.GetDownloadFolder();
 
-      string fileNameZIPPath = plugin.GetDownloadFilePathAndName();
-
       // The download folder is created first, so the check and the download below have a folder to
       // use.
       if (!FileHelper.CreateDirectory(sDownloadFolder)) {
@@ -174,7 +172,7 @@ namespace WindowsService {
       string serverChecksum = serverResponse.GetChecksum();
 
       // If the file already exists and valid => no download
-      if (FileHelper.CheckDownloadedFileValid(sDownloadFile, serverChecksum, sDownloadFolder, fileNameZIPPath)) {
+      if (FileHelper.CheckDownloadedFileValid(sDownloadFile, serverChecksum, sDownloadFolder, sDownloadFile)) {
         return true;
       }
 
@@ -182,7 +180,7 @@ namespace WindowsService {
       FileHelper.Delete(sDownloadFile);
 
       var result = DownloadHelper.Download(plugin);
-      if (result == EInstallResult.DownloadSucceeded && FileHelper.CheckDownloadedFileValid(sDownloadFile, serverChecksum, sDownloadFolder, fileNameZIPPath)) {
+      if (result == EInstallResult.DownloadSucceeded && FileHelper.CheckDownloadedFileValid(sDownloadFile, serverChecksum, sDownloadFolder, sDownloadFile)) {
         return true;
       }
 
@@ -271,9 +269,7 @@ namespace WindowsService {
         bResult = InstallInstaller(sFileNameInstaller, sFilePluginDll, versionFromWebserver);
 
         if (!bResult && iTry < 5) {
-          // The "{3}" inside the interpolated string is the literal number 3, to match the 3000 ms
-          // sleep below.
-          LogHelper.Log($"Installation failed (Try {iTry}). Retrying in {3} s...");
+          LogHelper.Log($"Installation failed (Try {iTry}). Retrying in 3 s...");
           Thread.Sleep(3000);
         }
       }
@@ -345,18 +341,18 @@ namespace WindowsService {
           return false;
         }
 
-        bool bExitCodeNotNull = process.ExitCode == 0;
-        string sExitCodeNotNull;
-        if (bExitCodeNotNull) {
-          sExitCodeNotNull = "ok";
+        bool bExitCodeZero = process.ExitCode == 0;
+        string sExitCodeResult;
+        if (bExitCodeZero) {
+          sExitCodeResult = "ok";
         }
         else {
-          sExitCodeNotNull = "fail";
+          sExitCodeResult = "fail";
         }
 
-        LogHelper.Log("install finished: " + sExitCodeNotNull + "   exitCode: " + process.ExitCode);
+        LogHelper.Log("install finished: " + sExitCodeResult + "   exitCode: " + process.ExitCode);
 
-        if (!bExitCodeNotNull) {
+        if (!bExitCodeZero) {
           return false;
         }
 
@@ -460,8 +456,7 @@ namespace WindowsService {
       bool bResultPath = RegistryKeyHelper.ReadLocalMachineString(out string sValuePath, sAppName, sRootPath);
       bool bResultAutoUpdate = RegistryKeyHelper.ReadLocalMachineString(out string sValueAutoUpdate, sAppName, sAutoUpdate);
 
-      bool bAutoUpdate;
-      bAutoUpdate = sValueAutoUpdate == "1";
+      bool bAutoUpdate = sValueAutoUpdate == "1";
 
       if (bResultUrl && bResultPath && bResultAutoUpdate && bAutoUpdate) {
         Plugin plugin = new Plugin(bRevit, iRevitArchicadVersion, sValueUrl, sValuePath);
