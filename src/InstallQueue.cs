@@ -119,7 +119,7 @@ namespace WindowsService {
         if (iNumberFailedInstalls <= 10) {
           plugin.AddInstallFailed(EInstallResult.ErrorNoAccessToDLL);
           m_pluginsWaitingForInstall.AddIfNotIncluded(plugin);
-          LogHelper.Log(nameof(InstallQueue) + $": re-added plugin for retry ({iNumberFailedInstalls} von " + 10 + "): " + plugin.GetName());
+          LogHelper.Log(nameof(InstallQueue) + $": re-added plugin for retry ({iNumberFailedInstalls} von 10): " + plugin.GetName());
         }
         else {
           LogHelper.Log(nameof(InstallQueue) + ": giving up installation of " + plugin.GetName());

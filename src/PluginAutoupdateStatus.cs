@@ -108,21 +108,19 @@ namespace WindowsService
                 return true;
             }
 
-            const int nBase = 1;
-
-            int[] arrayHourExponent = { 1, 2, 4, 8, 24, 48, 72 };
+            int[] arrayWaitHours = { 1, 2, 4, 8, 24, 48, 72 };
             // Clamped so that zero failures use the first entry and higher counts reuse the last.
             int iIndex = m_iFailedAttempts - 1;
             if (iIndex < 0)
             {
                 iIndex = 0;
             }
-            if (iIndex >= arrayHourExponent.Length)
+            if (iIndex >= arrayWaitHours.Length)
             {
-                iIndex = arrayHourExponent.Length - 1;
+                iIndex = arrayWaitHours.Length - 1;
             }
 
-            int nHours = nBase * arrayHourExponent[iIndex];
+            int nHours = arrayWaitHours[iIndex];
 
             DateTime dateCanBeUpdated = m_dateTimeLastTry.AddHours(nHours);
             return (DateTime.Now >= dateCanBeUpdated);
